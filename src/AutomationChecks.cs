@@ -69,7 +69,7 @@ static class AutomationChecks {
         var original = new ClientSettings { AutoMode = true, AutoPing = true };
         var copy = original.Copy();
         if (!copy.AutoMode || !copy.AutoPing) throw new Exception("Automation preferences lost");
-        var localProfile = new Profile("1", "Локация АВТО", new()), bypassProfile = new Profile("2", "АВТО-ОБХОД", new()), regularProfile = new Profile("3", "Финляндия #1", new());
+        Profile localProfile = new Profile("1", "Локация АВТО", new()), bypassProfile = new Profile("2", "АВТО-ОБХОД", new()), regularProfile = new Profile("3", "Финляндия #1", new());
         // These profiles differ only by name, so Automatic decides from the name alone.
         if (!NetworkModeDetector.Automatic(localProfile) || !NetworkModeDetector.Automatic(bypassProfile) || NetworkModeDetector.Automatic(regularProfile)) throw new Exception("Mode classification failed");
         var automaticDetector = new NetworkModeDetector();
