@@ -1,5 +1,6 @@
 // Stand-in for the Xray core used by the tests: no VLESS/TLS, direct connections only.
-// It checks the config from stdin, serves the SOCKS5 inbounds and answers the metrics route.
+// It checks the config from stdin, serves the SOCKS5 inbounds and answers the metrics route
+// and DNS on dokodemo-door UDP inbounds routed to a dns outbound.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -34,20 +35,29 @@ public static class Program
         {
             Counters.TryAdd(Tag(outbound), new long[2]);
         }
-        foreach (var inbound in Array(config["inbounds"]).OfType<JsonObject>().Where(i => Str(i["protocol"]) == "socks"))
+        // The SOCKS port is what the client waits for, so the DNS inbounds open first.
+        foreach (var inbound in Array(config["inbounds"]).OfType<JsonObject>().Where(i => Str(i["protocol"]) == "socks" || Udp(i)).OrderBy(i => !Udp(i)))
         {
             var address = IPAddress.TryParse(Str(inbound["listen"]), out var parsed) ? parsed : IPAddress.Loopback;
-            var listener = new TcpListener(address, inbound["port"]!.GetValue<int>());
+            var endpoint = new IPEndPoint(address, inbound["port"]!.GetValue<int>());
             try
             {
-                listener.Start();
+                if (Udp(inbound))
+                {
+                    _ = Receive(new UdpClient(endpoint), inbound);
+                }
+                else
+                {
+                    var listener = new TcpListener(endpoint);
+                    listener.Start();
+                    _ = Accept(listener, inbound);
+                }
             }
             catch (SocketException e)
             {
                 Console.WriteLine("Failed to start: " + e.Message);
                 return 1;
             }
-            _ = Accept(listener, inbound);
         }
         await Task.Delay(Timeout.Infinite);
         return 0;
@@ -58,6 +68,9 @@ public static class Program
     static string Tag(JsonNode? node) => Str(node?["tag"]) ?? "";
 
     static JsonArray Array(JsonNode? node) => node as JsonArray ?? new JsonArray();
+
+    static bool Udp(JsonObject inbound) =>
+        Str(inbound["protocol"]) == "dokodemo-door" && (Str(inbound["settings"]?["network"]) ?? "").Contains("udp");
 
     static string? Check(string text)
     {
@@ -201,6 +214,88 @@ public static class Program
         await Task.WhenAny(Pump(stream, remote, counter, 0), Pump(remote, stream, counter, 1));
     }
 
+    static async Task Receive(UdpClient socket, JsonObject inbound)
+    {
+        var settings = inbound["settings"];
+        while (true)
+        {
+            UdpReceiveResult datagram;
+            try
+            {
+                datagram = await socket.ReceiveAsync();
+            }
+            catch (SocketException)
+            {
+                // Windows reports an earlier reply's port-unreachable on the next receive.
+                continue;
+            }
+            string tag = Route(Str(settings?["address"]) ?? "", int.TryParse(settings?["port"]?.ToString(), out int port) ? port : 0, Tag(inbound), "udp");
+            var outbound = config["outbounds"]!.AsArray().FirstOrDefault(o => Tag(o) == tag);
+            if (Str(outbound?["protocol"]) != "dns")
+            {
+                continue;
+            }
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    if (await Answer(datagram.Buffer) is byte[] reply)
+                    {
+                        await socket.SendAsync(reply, datagram.RemoteEndPoint);
+                    }
+                }
+                catch
+                {
+                }
+            });
+        }
+    }
+
+    // Answers a standard query of one question through this machine's resolver; anything else gets null.
+    static async Task<byte[]?> Answer(byte[] query)
+    {
+        if (query.Length < 12 || (query[2] & 0xF8) != 0 || query[4] != 0 || query[5] != 1)
+        {
+            return null;
+        }
+        var labels = new List<string>();
+        int offset = 12;
+        while (offset < query.Length && query[offset] is > 0 and <= 63 && offset + 1 + query[offset] <= query.Length)
+        {
+            labels.Add(Encoding.ASCII.GetString(query, offset + 1, query[offset]));
+            offset += 1 + query[offset];
+        }
+        if (offset + 5 > query.Length || query[offset] != 0)
+        {
+            return null;
+        }
+        int type = query[offset + 1] << 8 | query[offset + 2];
+        offset += 5;
+        var family = type switch { 1 => AddressFamily.InterNetwork, 28 => AddressFamily.InterNetworkV6, _ => AddressFamily.Unknown };
+        IPAddress[] addresses;
+        byte code = 0;
+        try
+        {
+            addresses = (await Dns.GetHostAddressesAsync(string.Join('.', labels))).Where(a => a.AddressFamily == family).Distinct().ToArray();
+        }
+        catch (SocketException)
+        {
+            addresses = [];
+            code = 3;
+        }
+        // Response, recursion desired and available; the question is copied, each record points back at it.
+        var reply = new MemoryStream();
+        reply.Write([query[0], query[1], 0x81, (byte)(0x80 | code), 0, 1, (byte)(addresses.Length >> 8), (byte)addresses.Length, 0, 0, 0, 0]);
+        reply.Write(query, 12, offset - 12);
+        foreach (var address in addresses)
+        {
+            var data = address.GetAddressBytes();
+            reply.Write([0xC0, 12, (byte)(type >> 8), (byte)type, 0, 1, 0, 0, 0, 60, 0, (byte)data.Length]);
+            reply.Write(data);
+        }
+        return reply.ToArray();
+    }
+
     static async Task Pump(Stream from, Stream to, long[] counter, int index)
     {
         var buffer = new byte[16384];
@@ -231,7 +326,7 @@ public static class Program
     static Task Reply(Stream stream, byte code) =>
         stream.WriteAsync(new byte[] { 5, code, 0, 1, 0, 0, 0, 0, 0, 0 }).AsTask();
 
-    static string Route(string host, int port, string inboundTag)
+    static string Route(string host, int port, string inboundTag, string transport = "tcp")
     {
         bool isIp = IPAddress.TryParse(host, out var ip);
         host = host.ToLowerInvariant();
@@ -241,7 +336,7 @@ public static class Program
                 && (rule["ip"] is not JsonArray ips || (isIp && ips.Any(e => IpMatch(Str(e) ?? "", ip!))))
                 && (rule["port"] is not JsonNode ports || PortMatch(ports.ToString(), port))
                 && (rule["inboundTag"] is not JsonArray inbounds || inbounds.Any(t => Str(t) == inboundTag))
-                && (rule["network"] is not JsonNode network || network.ToString().Contains("tcp"));
+                && (rule["network"] is not JsonNode network || network.ToString().Contains(transport));
             if (match)
             {
                 return Str(rule["outboundTag"]) ?? "";

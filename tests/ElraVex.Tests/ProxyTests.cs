@@ -41,6 +41,17 @@ public class ProxyTests {
     }
 
     [Fact]
+    public async Task PolicyDnsInboundResolvesThroughTheCore() {
+        using CancellationTokenSource cancel = new(TimeSpan.FromSeconds(20));
+        await using LocalProxySession session = await LocalProxySession.StartAsync(Direct("vless"), cancel.Token, new ClientSettings());
+        using UdpClient udp = new();
+        udp.Connect("127.0.0.2", session.Port);
+        await udp.SendAsync(DirectNetwork.Query("localhost", 4661), cancel.Token);
+        UdpReceiveResult reply = await udp.ReceiveAsync(cancel.Token);
+        Assert.Contains(IPAddress.Loopback, DirectNetwork.Answers(reply.Buffer, 4661));
+    }
+
+    [Fact]
     public async Task MetricsThroughAuthenticatedProxyGiveTrafficRate() {
         using CancellationTokenSource cancel = new(TimeSpan.FromSeconds(20));
         int target = Serve(5000, cancel.Token), port;
