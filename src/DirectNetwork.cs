@@ -145,7 +145,7 @@ internal static class DirectNetwork
                 return answers;
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
-            catch (Exception ex) when (ex is SocketException or IOException) { }
+            catch (Exception ex) when (ex is SocketException or IOException or FormatException) { }
         }
         // DNS over HTTPS, still leaving via the physical interface.
         var doh = new[] { ("cloudflare-dns.com", "1.1.1.1"), ("dns.google", "8.8.8.8") };
@@ -164,7 +164,7 @@ internal static class DirectNetwork
                 return answers;
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
-            catch (Exception ex) when (ex is HttpRequestException or IOException) { }
+            catch (Exception ex) when (ex is HttpRequestException or IOException or FormatException) { }
         throw new IOException("Underlying DNS unavailable");
     }
 
@@ -243,7 +243,7 @@ internal static class DirectNetwork
         var adapter = Physical();
         foreach (var address in await Resolve(context.DnsEndPoint.Host, adapter, token))
         {
-            var s = Bound(adapter, SocketType.Stream, ProtocolType.Tcp); try { await s.ConnectAsync(new IPEndPoint(address, context.DnsEndPoint.Port), token); return new NetworkStream(s, true); }
+            var s = Bound(adapter, SocketType.Stream, ProtocolType.Tcp, address.AddressFamily); try { await s.ConnectAsync(new IPEndPoint(address, context.DnsEndPoint.Port), token); return new NetworkStream(s, true); }
             catch { s.Dispose(); if (token.IsCancellationRequested) throw; }
         }
         throw new IOException("Underlying connection unavailable");

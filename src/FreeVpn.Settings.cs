@@ -22,6 +22,8 @@ internal sealed class SettingsPanel : UserControl
     private readonly System.Windows.Forms.Timer toast = new() { Interval = 4500 };
     private Action? capture;
     private bool manualDnsEditor;
+    // Shared by every rebuild of a page, so disposing old children leaks no fonts.
+    private readonly Font hintFont = new("Segoe UI", 10), titleFont = new("Segoe UI", 12, FontStyle.Bold), editorFont = new("Segoe UI", 11);
 
     internal ClientSettings Value { get; private set; }
     internal event Action<ClientSettings>? Finished, Changed;
@@ -146,7 +148,7 @@ internal sealed class SettingsPanel : UserControl
         Add(new Label
         {
             Text = text, Height = 48, ForeColor = RalraniaView.Muted,
-            Padding = new Padding(4, 6, 4, 0), Font = new Font("Segoe UI", 10)
+            Padding = new Padding(4, 6, 4, 0), Font = hintFont
         });
 
     private void Tile(string icon, string title, string subtitle, Action action,
@@ -287,7 +289,7 @@ internal sealed class SettingsPanel : UserControl
     {
         Add(new Label
         {
-            Text = title, Height = 30, Font = new Font("Segoe UI", 12, FontStyle.Bold),
+            Text = title, Height = 30, Font = titleFont,
             Padding = new Padding(4, 3, 0, 0)
         });
         var shell = new SettingsInput { Height = height };
@@ -296,7 +298,7 @@ internal sealed class SettingsPanel : UserControl
             Dock = DockStyle.Fill, Multiline = true, AcceptsReturn = true,
             ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None,
             BackColor = Color.FromArgb(20, 30, 41), ForeColor = Color.White,
-            Font = new Font("Segoe UI", 11), Lines = values.ToArray(),
+            Font = editorFont, Lines = values.ToArray(),
             PlaceholderText = hint
         };
         input.TextChanged += (_, _) => QueueSave();
@@ -314,6 +316,9 @@ internal sealed class SettingsPanel : UserControl
         {
             toast.Dispose();
             Font.Dispose();
+            hintFont.Dispose();
+            titleFont.Dispose();
+            editorFont.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -96,7 +96,7 @@ static class Program
             var credentials=new ProxyCredentials(account["user"]!.GetValue<string>(),account["pass"]!.GetValue<string>());
             using var http=new HttpClient(new SocketsHttpHandler{Proxy=credentials.Proxy(inbound["port"]!.GetValue<int>()),UseProxy=true}){Timeout=TimeSpan.FromSeconds(5)};
             var value=JsonNode.Parse(http.GetStringAsync("http://stats.ralrania.invalid/debug/vars").GetAwaiter().GetResult());
-            if(value?["stats"]?["outbound"]?["proxy"]?["downlink"]?.GetValue<long>()<4096)throw new Exception();
+            if((value?["stats"]?["outbound"]?["proxy"]?["downlink"]?.GetValue<long>()??0)<4096)throw new Exception();
             Console.WriteLine("PASS .NET authenticated SOCKS metrics reader");
             return 0;
         }
