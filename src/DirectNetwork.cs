@@ -148,17 +148,17 @@ internal static class DirectNetwork
             catch (Exception ex) when (ex is SocketException or IOException or FormatException) { }
         }
         // DNS over HTTPS, still leaving via the physical interface.
-        var doh = new[] { ("cloudflare-dns.com", "1.1.1.1"), ("dns.google", "8.8.8.8") };
+        var doh = new[] { (Host: "cloudflare-dns.com", Address: "1.1.1.1"), (Host: "dns.google", Address: "8.8.8.8") };
         foreach (var resolver in doh)
             try
             {
                 // The resolvers are reached by a fixed IP, so no name lookup is needed to reach
                 // them, and the socket is bound to the physical adapter like the UDP path.
-                using var handler = new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false, ConnectCallback = async (_, ct) => { var s = Bound(adapter, SocketType.Stream, ProtocolType.Tcp); try { await s.ConnectAsync(new IPEndPoint(IPAddress.Parse(resolver.Item2), 443), ct); return new NetworkStream(s, true); } catch { s.Dispose(); throw; } } };
+                using var handler = new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false, ConnectCallback = async (_, ct) => { var s = Bound(adapter, SocketType.Stream, ProtocolType.Tcp); try { await s.ConnectAsync(new IPEndPoint(IPAddress.Parse(resolver.Address), 443), ct); return new NetworkStream(s, true); } catch { s.Dispose(); throw; } } };
                 using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(3) };
                 var id = BinaryPrimitives.ReadUInt16BigEndian(RandomNumberGenerator.GetBytes(2));
                 using var c = new ByteArrayContent(Query(host, id)); c.Headers.ContentType = new MediaTypeHeaderValue("application/dns-message");
-                using var r = await http.PostAsync("https://" + resolver.Item1 + "/dns-query", c, token); r.EnsureSuccessStatusCode();
+                using var r = await http.PostAsync("https://" + resolver.Host + "/dns-query", c, token); r.EnsureSuccessStatusCode();
                 var answers = Answers(await r.Content.ReadAsByteArrayAsync(token), id);
                 lock (cache) cache[(host, adapter.Index)] = (DateTime.UtcNow.AddSeconds(30), answers);
                 return answers;

@@ -288,33 +288,33 @@ static class Program
         if (args.Length >= 2 && args[0] == "--preview")
         {
             ApplicationConfiguration.Initialize();
-            using var form = new RalraniaView
+            using var view = new RalraniaView
             {
                 AutoMode = args.Contains("--auto"), AnimateBackground = true, State = VpnState.Connected,
                 ConnectedAt = DateTime.UtcNow - TimeSpan.FromSeconds(754)
             };
             // 22 profiles that alternate between two names, to fill the list past one screen.
-            form.Profiles = Enumerable.Range(1, 22).Select(i => new Profile(
+            view.Profiles = Enumerable.Range(1, 22).Select(i => new Profile(
                 $"{i}server", i % 2 == 0 ? "🇫🇮 Финляндия #2" : "🇱🇻 Латвия #1",
                 new JsonObject { ["meta"] = new JsonObject { ["serverDescription"] = "🎮 Игровой, ⚡ YouTube без рекламы, 🤖 Работает Gemini" } })).ToList();
-            form.SelectedId = "1server";
-            foreach (var profile in form.Profiles) form.Delays[profile.Id] = profile.Id == "1server" ? 123 : 452;
+            view.SelectedId = "1server";
+            foreach (var profile in view.Profiles) view.Delays[profile.Id] = profile.Id == "1server" ? 123 : 452;
             using var image = new Bitmap(1120, 760);
             using var graphics = Graphics.FromImage(image);
-            form.RenderDesktop(graphics, 1120, 760, 1);
+            view.RenderDesktop(graphics, 1120, 760, 1);
             image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
             return 0;
         }
         if (args.Length >= 1 && args[0] == "--benchmark")
         {
             ApplicationConfiguration.Initialize();
-            using var form = new RalraniaView { State = VpnState.Connecting, Profiles = [new Profile("main", "Основной сервер", new JsonObject())], SelectedId = "main" };
+            using var view = new RalraniaView { State = VpnState.Connecting, Profiles = [new Profile("main", "Основной сервер", new JsonObject())], SelectedId = "main" };
             using var image = new Bitmap(760, 900);
             using var graphics = Graphics.FromImage(image);
-            for (int i=0;i<10;i++) form.RenderDesktop(graphics,760,900,1);
+            for (int i=0;i<10;i++) view.RenderDesktop(graphics,760,900,1);
             // Ten frames are rendered first to warm up. The figure is the average over the next
             // 180 animated frames.
-            var timer=Stopwatch.StartNew(); for (int i=0;i<180;i++){form.AdvanceAnimation();form.RenderDesktop(graphics,760,900,1);}
+            var timer=Stopwatch.StartNew(); for (int i=0;i<180;i++){view.AdvanceAnimation();view.RenderDesktop(graphics,760,900,1);}
             Console.WriteLine($"Cached desktop render: {timer.Elapsed.TotalMilliseconds/180:F2} ms/frame (offscreen).");
             return 0;
         }
@@ -338,8 +338,8 @@ static class Program
             }
             profiles = [.. ProfileOrder.Sort(profiles)];
             // Prints only the leading digits of the id, e.g. "12server" prints as "12".
-            Action<string,int> visible = (id, ms) => Console.WriteLine($"{System.Text.RegularExpressions.Regex.Match(id, @"^\d+").Value}: {ms} ms");
-            ServerProbe.CheckAllAsync(profiles,visible, default, "GET").GetAwaiter().GetResult();
+            Action<string,int> print = (id, ms) => Console.WriteLine($"{System.Text.RegularExpressions.Regex.Match(id, @"^\d+").Value}: {ms} ms");
+            ServerProbe.CheckAllAsync(profiles,print, default, "GET").GetAwaiter().GetResult();
             return 0;
         }
         if (args.Length >= 2 && args[0] == "--network-test")
