@@ -56,7 +56,7 @@ static class EndpointProbe
             // SOCKADDR_IN6: family, port, flowinfo, address, scope id.
             var bytes=new byte[28];
             // Address family value written at offset 0. Port and flowinfo stay zero.
-            BitConverter.GetBytes((ushort)23).CopyTo(bytes,0);
+            BitConverter.GetBytes((ushort)AddressFamily.InterNetworkV6).CopyTo(bytes,0);
             address.GetAddressBytes().CopyTo(bytes,8);
             BitConverter.GetBytes((uint)address.ScopeId).CopyTo(bytes,24);
             Marshal.Copy(bytes,0,pointer,28);
